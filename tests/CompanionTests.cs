@@ -136,8 +136,9 @@ public class CompanionTests
             var start = new ProcessStartInfo("mono", Exe) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
             start.Environment["DISPLAY"] = display.Name;
             Process = Process.Start(start)!;
-            Process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            Process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+            DataReceivedEventHandler collect = (_, e) => { lock (output) output.AppendLine(e.Data); };
+            Process.OutputDataReceived += collect;
+            Process.ErrorDataReceived += collect;
             Process.BeginOutputReadLine();
             Process.BeginErrorReadLine();
             WaitFor(waitFor);
