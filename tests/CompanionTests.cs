@@ -101,10 +101,8 @@ public class CompanionTests
 
         public Display(bool twoScreens)
         {
-            var start = new ProcessStartInfo("Xvfb") { RedirectStandardOutput = true };
-            foreach (string arg in ("-displayfd 1" + (twoScreens ? " +xinerama -screen 0 800x600x24 -screen 1 800x600x24" : "")).Split(' '))
-                start.ArgumentList.Add(arg);
-            xvfb = Process.Start(start)!;
+            string screens = twoScreens ? " +xinerama -screen 0 800x600x24 -screen 1 800x600x24" : "";
+            xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1" + screens) { RedirectStandardOutput = true })!;
             var line = xvfb.StandardOutput.ReadLineAsync();
             if (!line.Wait(TimeSpan.FromSeconds(20)) || line.Result == null)
             {
