@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -16,6 +17,8 @@ namespace ZendeDex
         private static readonly int Port = 18890;
         private static HttpListener listener;
         private static bool isRunning = true;
+        // Origin of the exam PWA, from ZendeDex.exe.config; no other web page may read the checks
+        private static readonly string PwaOrigin = ConfigurationManager.AppSettings["PwaOrigin"];
         private static string activeSessionId = "WF-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpper();
 
         // Known screen recording, remote desktop, and surveillance software process signatures
@@ -83,12 +86,22 @@ namespace ZendeDex
         {
             while (listener.IsListening && isRunning)
             {
+                HttpListenerContext context = null;
                 try
                 {
-                    HttpListenerContext context = await listener.GetContextAsync();
+                    context = await listener.GetContextAsync();
                     
+                    // Browsers send their page's Origin, also on WebSocket upgrades; refuse any but the PWA's
+                    string origin = context.Request.Headers["Origin"];
+                    if (origin != null && origin != PwaOrigin)
+                    {
+                        context.Response.StatusCode = 403;
+                        context.Response.Close();
+                        continue;
+                    }
+
                     // Add CORS headers for the PWA
-                    context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+                    context.Response.Headers.Add("Access-Control-Allow-Origin", PwaOrigin);
                     context.Response.Headers.Add("Access-Control-Allow-Headers", "*");
                     context.Response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
 
@@ -116,7 +129,7 @@ namespace ZendeDex
                         context.Response.Close();
                     }
                 }
-                catch (Exception) { }
+                catch (Exception) { context?.Response.Abort(); }
             }
         }
 
@@ -137,6 +150,10 @@ namespace ZendeDex
             catch (Exception)
             {
                 Console.WriteLine($"[{DateTime.Now:HH:mm:ss}] Exam session disconnected.");
+            }
+            finally
+            {
+                socket.Dispose();
             }
         }
 
@@ -160,6 +177,7 @@ namespace ZendeDex
                 }
                 catch { }
             }
+            foreach (var proc in processes) proc.Dispose();
 
             string severity = "INFO";
             string state = "PASSED";

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using System.Xml.Linq;
 using Xunit;
 
 // All tests share port 18890, so they live in one class and xunit runs them one after another.
@@ -17,14 +18,22 @@ public class CompanionTests
         using var app = new Companion(display);
         string sessionKey = app.Output.Split('\n').First(l => l.Contains("Session Key:")).Split(':')[1].Trim();
 
-        using var response = await Http.GetAsync(Url);
+        var fromPwa = new HttpRequestMessage(HttpMethod.Get, Url);
+        fromPwa.Headers.Add("Origin", Companion.PwaOrigin);
+        using var response = await Http.SendAsync(fromPwa);
         var check = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
 
         Assert.Equal("PASSED", check.GetProperty("status").GetString());
         Assert.Equal("INFO", check.GetProperty("severity").GetString());
         Assert.Equal(1, check.GetProperty("monitors").GetInt32());
         Assert.Equal(sessionKey, check.GetProperty("session_id").GetString());
-        Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        Assert.Equal(Companion.PwaOrigin, response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+
+        var fromOtherPage = new HttpRequestMessage(HttpMethod.Get, Url);
+        fromOtherPage.Headers.Add("Origin", "http://some-other-page.example");
+        using var refused = await Http.SendAsync(fromOtherPage);
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.DoesNotContain(sessionKey, await refused.Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -125,6 +134,8 @@ public class CompanionTests
     {
         static readonly string Exe = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
             "../../../../src/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48/ZendeDex.exe"));
+        public static readonly string PwaOrigin = XDocument.Load(Exe + ".config").Descendants("add")
+            .Single(a => (string?)a.Attribute("key") == "PwaOrigin").Attribute("value")!.Value;
         readonly StringBuilder output = new();
         public Process Process { get; }
         public string Output { get { lock (output) return output.ToString(); } }
