@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading.Tasks;
 using System.Diagnostics;
 using System.Windows.Forms;
-using System.Security.Principal;
 
 namespace ZendeDex
 {
